@@ -575,6 +575,7 @@ namespace ex_cloud_synchronizer
                         {
 							// Same flow for calendars: mode 2 fills autoDiscoveredCalendars, and
 							// relative hrefs are resolved against detectCalendarHome.
+							this.client.InitSettings("", this.m_account, this.m_password, this.m_card_home, this.m_cal_home);
 							if (context.appType == "iCloud")
 							{
 								client.AutoDiscoveryIcloud(2);
