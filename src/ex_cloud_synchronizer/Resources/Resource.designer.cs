@@ -6,18 +6,17 @@ namespace ex_cloud_synchronizer
 	{
 		public partial class Drawable
 		{
-			public const int add = 0x7f020000;
-			public const int calendar = 0x7f020001;
-			public const int card = 0x7f020002;
-			public const int device = 0x7f020003;
-			public const int folder = 0x7f020004;
-			public const int google = 0x7f020005;
-			public const int google_auth_button = 0x7f020006;
-			public const int head = 0x7f020007;
-			public const int icloud = 0x7f020008;
-			public const int icloudMailZZ = 0x7f020009;
-			public const int icloudMailZZss = 0x7f02000a;
-			public const int testicon = 0x7f02000b;
+			public const int calendar = 0x7f020000;
+			public const int card = 0x7f020001;
+			public const int device = 0x7f020002;
+			public const int folder = 0x7f020003;
+			public const int google = 0x7f020004;
+			public const int google_auth_button = 0x7f020005;
+			public const int head = 0x7f020006;
+			public const int icloud = 0x7f020007;
+			public const int icloudMailZZ = 0x7f020008;
+			public const int icloudMailZZss = 0x7f020009;
+			public const int testicon = 0x7f02000a;
 		}
 
 		public partial class Id
@@ -73,27 +72,25 @@ namespace ex_cloud_synchronizer
 			public const int title_add_acct = 0x7f06000f;
 			public const int title_edit_acct = 0x7f060010;
 			public const int acct_heading = 0x7f060011;
-			public const int account_hint = 0x7f060012;
-			public const int password_hint = 0x7f060013;
-			public const int test = 0x7f060014;
-			public const int save = 0x7f060015;
-			public const int reset = 0x7f060016;
-			public const int test_done = 0x7f060017;
-			public const int test_fail = 0x7f060018;
-			public const int msg_add_acct = 0x7f060019;
-			public const int error_missingatsymbol = 0x7f06001a;
-			public const int error_missingdash = 0x7f06001b;
-			public const int scanqr = 0x7f06001c;
-			public const int scanqr_hint = 0x7f06001d;
-			public const int contact_note = 0x7f06001e;
-			public const int uptoken = 0x7f06001f;
-			public const int edit = 0x7f060020;
-			public const int delete = 0x7f060021;
-			public const int cancel = 0x7f060022;
-			public const int all = 0x7f060023;
-			public const int done = 0x7f060024;
-			public const int download = 0x7f060025;
-			public const int export = 0x7f060026;
+			public const int test = 0x7f060012;
+			public const int save = 0x7f060013;
+			public const int reset = 0x7f060014;
+			public const int test_done = 0x7f060015;
+			public const int test_fail = 0x7f060016;
+			public const int msg_add_acct = 0x7f060017;
+			public const int error_missingatsymbol = 0x7f060018;
+			public const int error_missingdash = 0x7f060019;
+			public const int scanqr = 0x7f06001a;
+			public const int scanqr_hint = 0x7f06001b;
+			public const int contact_note = 0x7f06001c;
+			public const int uptoken = 0x7f06001d;
+			public const int edit = 0x7f06001e;
+			public const int delete = 0x7f06001f;
+			public const int cancel = 0x7f060020;
+			public const int all = 0x7f060021;
+			public const int done = 0x7f060022;
+			public const int download = 0x7f060023;
+			public const int export = 0x7f060024;
 		}
 
 		public partial class Style
