@@ -105,22 +105,20 @@ namespace Android.App
     }
 
     /// <summary>
-    /// A dialog with a title, a message and up to three buttons; the phone shows it until one of
-    /// them is tapped or back is pressed.
+    /// A dialog with a title and up to three buttons; the phone shows it until one of them is
+    /// tapped or back is pressed.
     /// </summary>
     public class AlertDialog
     {
         internal class DialogButton
         {
             public string Text;
-            public int Which;
             public EventHandler<DialogClickEventArgs> Handler;
         }
 
         internal readonly List<DialogButton> Buttons = new List<DialogButton>();
         internal Context Owner;
         internal string Title;
-        internal string Message;
 
         public void Show()
         {
@@ -129,7 +127,7 @@ namespace Android.App
 
         internal string Describe()
         {
-            return Title + (Message == null ? "" : ": " + Message) + string.Concat(Buttons.Select(b => " [" + b.Text + "]"));
+            return Title + string.Concat(Buttons.Select(b => " [" + b.Text + "]"));
         }
 
         public class Builder
@@ -147,36 +145,25 @@ namespace Android.App
                 return this;
             }
 
-            public Builder SetMessage(string message)
-            {
-                dialog.Message = message;
-                return this;
-            }
-
             public Builder SetPositiveButton(string text, EventHandler<DialogClickEventArgs> handler)
             {
-                return Button(text, -1, handler);
+                return Button(text, handler);
             }
 
             public Builder SetNegativeButton(string text, EventHandler<DialogClickEventArgs> handler)
             {
-                return Button(text, -2, handler);
+                return Button(text, handler);
             }
 
             public Builder SetNeutralButton(string text, EventHandler<DialogClickEventArgs> handler)
             {
-                return Button(text, -3, handler);
+                return Button(text, handler);
             }
 
-            private Builder Button(string text, int which, EventHandler<DialogClickEventArgs> handler)
+            private Builder Button(string text, EventHandler<DialogClickEventArgs> handler)
             {
-                dialog.Buttons.Add(new DialogButton { Text = text, Which = which, Handler = handler });
+                dialog.Buttons.Add(new DialogButton { Text = text, Handler = handler });
                 return this;
-            }
-
-            public AlertDialog Create()
-            {
-                return dialog;
             }
 
             public AlertDialog Show()

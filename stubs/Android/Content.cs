@@ -77,12 +77,6 @@ namespace Android.Content
 
     public class DialogClickEventArgs : EventArgs
     {
-        public DialogClickEventArgs(int which)
-        {
-            Which = which;
-        }
-
-        public int Which { get; private set; }
     }
 
     public class ContentValues
@@ -90,11 +84,6 @@ namespace Android.Content
         internal readonly Dictionary<string, object> Values = new Dictionary<string, object>();
 
         public void Put(string key, string value)
-        {
-            Values[key] = value;
-        }
-
-        public void Put(string key, int value)
         {
             Values[key] = value;
         }
@@ -201,7 +190,6 @@ namespace Android.Database
         string[] GetColumnNames();
         string GetString(int columnIndex);
         long GetLong(int columnIndex);
-        byte[] GetBlob(int columnIndex);
         void Close();
     }
 }

@@ -10,10 +10,6 @@ namespace Java.Lang
     {
         private readonly object value;
 
-        public Object()
-        {
-        }
-
         private Object(object value)
         {
             this.value = value;
@@ -37,11 +33,6 @@ namespace Java.Lang
         public static explicit operator bool(Object o)
         {
             return (bool)o.value;
-        }
-
-        public override string ToString()
-        {
-            return value == null ? base.ToString() : value.ToString();
         }
     }
 

@@ -25,12 +25,6 @@ namespace Android.OS
     /// </summary>
     public class Handler
     {
-        public bool Post(Action action)
-        {
-            Phone.Post(action, 0);
-            return true;
-        }
-
         public bool PostDelayed(Action action, long delayMillis)
         {
             Phone.Post(action, delayMillis);
@@ -66,7 +60,6 @@ namespace Android.Util
     public class DisplayMetrics
     {
         public int WidthPixels { get; set; }
-        public int HeightPixels { get; set; }
     }
 
     /// <summary>
@@ -77,16 +70,6 @@ namespace Android.Util
         public static void Info(string tag, string msg)
         {
             Phone.Message("log I/" + tag + ": " + msg);
-        }
-
-        public static void Debug(string tag, string msg)
-        {
-            Phone.Message("log D/" + tag + ": " + msg);
-        }
-
-        public static void Error(string tag, string msg)
-        {
-            Phone.Message("log E/" + tag + ": " + msg);
         }
     }
 }
@@ -104,11 +87,6 @@ namespace Android.Graphics
         }
 
         internal string Name { get; private set; }
-
-        public override string ToString()
-        {
-            return Name;
-        }
     }
 
     public static class BitmapFactory

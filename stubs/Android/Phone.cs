@@ -182,7 +182,7 @@ namespace Android.App
             dialogs.Remove(d);
             if (b.Handler != null)
             {
-                b.Handler(d, new DialogClickEventArgs(b.Which));
+                b.Handler(d, new DialogClickEventArgs());
             }
             Settle(false);
         }
@@ -439,10 +439,6 @@ namespace Android.App
             if (visibility == "gone")
             {
                 v.Visibility = ViewStates.Gone;
-            }
-            else if (visibility == "invisible")
-            {
-                v.Visibility = ViewStates.Invisible;
             }
             foreach (XElement child in e.Elements())
             {

@@ -366,11 +366,6 @@ CREATE TRIGGER IF NOT EXISTS group_deleted AFTER DELETE ON groups_t BEGIN
             return v == null ? 0 : Convert.ToInt64(v, CultureInfo.InvariantCulture);
         }
 
-        public byte[] GetBlob(int columnIndex)
-        {
-            return (byte[])Get(columnIndex);
-        }
-
         public void Close()
         {
         }

@@ -11,7 +11,6 @@ namespace Android.Views
     public enum ViewStates
     {
         Visible = 0,
-        Invisible = 4,
         Gone = 8,
     }
 
@@ -22,11 +21,9 @@ namespace Android.Views
     {
         public View(Context context)
         {
-            Context = context;
             Enabled = true;
         }
 
-        public Context Context { get; private set; }
         public int Id { get; set; }
         public ViewStates Visibility { get; set; }
         public bool Enabled { get; set; }
@@ -156,14 +153,13 @@ namespace Android.Views
     }
 
     /// <summary>
-    /// A 1080 by 1920 screen.
+    /// A screen 1080 pixels wide.
     /// </summary>
     public class Display
     {
         public void GetMetrics(DisplayMetrics outMetrics)
         {
             outMetrics.WidthPixels = 1080;
-            outMetrics.HeightPixels = 1920;
         }
     }
 }

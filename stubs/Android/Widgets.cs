@@ -80,7 +80,7 @@ namespace Android.Widget
                 isChecked = value;
                 if (CheckedChange != null)
                 {
-                    CheckedChange(this, new CheckedChangeEventArgs(value));
+                    CheckedChange(this, new CheckedChangeEventArgs());
                 }
             }
         }
@@ -105,12 +105,6 @@ namespace Android.Widget
 
         public class CheckedChangeEventArgs : EventArgs
         {
-            public CheckedChangeEventArgs(bool isChecked)
-            {
-                IsChecked = isChecked;
-            }
-
-            public bool IsChecked { get; private set; }
         }
     }
 
@@ -163,36 +157,22 @@ namespace Android.Widget
 
         public class ItemClickEventArgs : EventArgs
         {
-            public ItemClickEventArgs(AdapterView parent, View view, int position, long id)
+            public ItemClickEventArgs(int position)
             {
-                Parent = parent;
-                View = view;
                 Position = position;
-                Id = id;
             }
 
-            public AdapterView Parent { get; private set; }
-            public View View { get; private set; }
             public int Position { get; private set; }
-            public long Id { get; private set; }
         }
 
         public class ItemLongClickEventArgs : EventArgs
         {
-            public ItemLongClickEventArgs(bool handled, AdapterView parent, View view, int position, long id)
+            public ItemLongClickEventArgs(int position)
             {
-                Handled = handled;
-                Parent = parent;
-                View = view;
                 Position = position;
-                Id = id;
             }
 
-            public bool Handled { get; set; }
-            public AdapterView Parent { get; private set; }
-            public View View { get; private set; }
             public int Position { get; private set; }
-            public long Id { get; private set; }
         }
     }
 
@@ -262,14 +242,15 @@ namespace Android.Widget
 
         internal void ClickItem(int position, bool longClick)
         {
-            View row = Rows[position];
+            // A row that isn't there fails here.
+            _ = Rows[position];
             if (longClick && ItemLongClick != null)
             {
-                ItemLongClick(this, new ItemLongClickEventArgs(true, this, row, position, adapter.GetItemId(position)));
+                ItemLongClick(this, new ItemLongClickEventArgs(position));
             }
             else if (!longClick && ItemClick != null)
             {
-                ItemClick(this, new ItemClickEventArgs(this, row, position, adapter.GetItemId(position)));
+                ItemClick(this, new ItemClickEventArgs(position));
             }
         }
 
