@@ -28,9 +28,14 @@ namespace Tests
             get { return (MainActivity)Phone.Current; }
         }
 
+        /// <summary>
+        /// The lister's items, which the list on show must render.
+        /// </summary>
         private static string[] Rows()
         {
-            return Main.sfl.items.Select(x => x.ItemName).ToArray();
+            string[] rows = Main.sfl.items.Select(x => x.ItemName).ToArray();
+            Assert.Contains("listView1: ListView, " + rows.Length + " rows", Phone.Screen());
+            return rows;
         }
 
         private static string Log()
@@ -82,6 +87,18 @@ namespace Tests
             Phone.Item(kind);
             Phone.Item(Array.IndexOf(Rows(), folder));
             Phone.Wait();
+        }
+
+        /// <summary>
+        /// From a remote listing back to the accounts, then the phone's address book: its groups.
+        /// </summary>
+        private static void OpenPhoneContacts()
+        {
+            Phone.Back();
+            Phone.Back();
+            Phone.Back();
+            Phone.Item(1);
+            Phone.Item(0);
         }
 
         [Fact]
@@ -217,11 +234,7 @@ namespace Tests
             Phone.Tap("b_download");
             Phone.Wait();
 
-            Phone.Back();
-            Phone.Back();
-            Phone.Back();
-            Phone.Item(1);
-            Phone.Item(0);
+            OpenPhoneContacts();
             Assert.Equal(new[] { "All contacts", "Friends" }, Rows());
             Phone.Item(1);
             Assert.Equal(new[] { "Anna Berg", "Ben Carter" }, Rows());
@@ -247,11 +260,7 @@ namespace Tests
             Phone.Tap("ck_all");
             Phone.Tap("b_download");
             Phone.Wait();
-            Phone.Back();
-            Phone.Back();
-            Phone.Back();
-            Phone.Item(1);
-            Phone.Item(0);
+            OpenPhoneContacts();
             Phone.Item(0);
             Assert.Equal(2, Rows().Length);
 
