@@ -164,9 +164,7 @@ CREATE TRIGGER IF NOT EXISTS name_added AFTER INSERT ON data_t WHEN NEW.mimetype
  UPDATE raw_contacts SET display_name = COALESCE(NEW.data1, TRIM(COALESCE(NEW.data2, '') || ' ' || COALESCE(NEW.data3, '')))
  WHERE _id = NEW.raw_contact_id; END;
 CREATE TRIGGER IF NOT EXISTS raw_contact_deleted AFTER DELETE ON raw_contacts BEGIN
- DELETE FROM data_t WHERE raw_contact_id = OLD._id; END;
-CREATE TRIGGER IF NOT EXISTS group_deleted AFTER DELETE ON groups_t BEGIN
- DELETE FROM data_t WHERE mimetype_id = 11 AND data1 = OLD._id; END;";
+ DELETE FROM data_t WHERE raw_contact_id = OLD._id; END;";
 
         private static SqliteConnection Open()
         {
