@@ -55,6 +55,8 @@ namespace Tests
             Assert.Equal("/9j/4AAQSkZJRg==", p["PHOTODATA"]);
             Assert.Equal("PHOTO;ENCODING=b;TYPE=JPEG", p["PHOTOPARA"]);
             Assert.False(p.ContainsKey("X-ADDRESSBOOKSERVER-KIND"));
+            // A birthday without a year is kept as it is.
+            Assert.Equal("--0415", Parse(Card.Replace("UID:", "BDAY:--0415\r\nUID:")).ContactItem["Birthday"]);
 
             var g = Parse(Group).ContactItem;
             Assert.Equal("group", g["X-ADDRESSBOOKSERVER-KIND"]);

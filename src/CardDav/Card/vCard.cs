@@ -344,7 +344,7 @@ namespace CardDav.Card
                         // For example, "2024-01-02T03:04:05+02:00" gives "2024-01-02
                         // 03:04:05+02:00".
                         string correcteddate = rev.Substring(0, 10) + " " +
-                            rev.Substring(11, 8) + rev.Substring(19, 5);
+                            rev.Substring(11, 8) + rev.Substring(19, 6);
                         otime = Convert.ToDateTime(correcteddate);
                         return true;
                     }
@@ -387,8 +387,8 @@ namespace CardDav.Card
         }
 
         /// <summary>
-        /// The double backslash is undone first, so the later replacements act on the rest. An
-        /// escaped "\n" becomes CRLF. Null gives an empty string.
+        /// The double backslash is set aside first and restored last, so the other replacements
+        /// do not act on it. An escaped "\n" becomes CRLF. Null gives an empty string.
         /// </summary>
         public string SUPP_vcal_unescape(string str)
         {
@@ -397,11 +397,12 @@ namespace CardDav.Card
                 return "";
             }
 
-            str = str.Replace("\\\\", "\\");
+            str = str.Replace("\\\\", "\0");
             str = str.Replace("\\,", ",");
             str = str.Replace("\\;", ";");
             str = str.Replace("\\n", "\r\n");
             str = str.Replace("\\:", ":");
+            str = str.Replace("\0", "\\");
             return str;
         }
 
@@ -910,7 +911,8 @@ namespace CardDav.Card
 
         /// <summary>
         /// Decodes quoted-printable. A soft break ("=" followed by CRLF) is removed, "==" keeps a
-        /// single "=", and "=XX" becomes the byte XX. Any error returns the input unchanged.
+        /// single "=", and "=XX" becomes the byte XX. An "=" with fewer than two characters after
+        /// it is kept as it is. Any other error returns the input unchanged.
         /// </summary>
         private static string DecodeQP(string input, string bodycharset)
         {
@@ -921,15 +923,15 @@ namespace CardDav.Card
                 while (posi < input.Length)
                 {
                     int nehme = posi + 1;
-                    if ((nehme <= input.Length) && (input[posi] == '=') && (input[posi + 1] == '\r') && (input[posi + 2] == '\n'))
+                    if ((nehme + 1 < input.Length) && (input[posi] == '=') && (input[posi + 1] == '\r') && (input[posi + 2] == '\n'))
                     {
                         posi += 3;
                     }
-                    else if ((nehme <= input.Length) && (input[posi] == '=') && (input[posi + 1] == '='))
+                    else if ((nehme < input.Length) && (input[posi] == '=') && (input[posi + 1] == '='))
                     {
                         posi += 1;
                     }
-                    else if ((nehme <= input.Length) && (input[posi] == '='))
+                    else if ((nehme + 1 < input.Length) && (input[posi] == '='))
                     {
                         string szStr = input;
                         szStr = szStr.Substring(posi + 1, 2);
@@ -1520,7 +1522,8 @@ namespace CardDav.Card
                     else if (items2[0] == "BDAY")
                     {
                         string[] bdays = itemSplitted2[1].Split('-');
-                        if (bdays.Length == 3)
+                        // A date without a year, such as "--0415", is kept as it is.
+                        if ((bdays.Length == 3) && (bdays[0] != ""))
                         {
                             // A date with dashes is normalized to zero-padded yyyy-MM-dd. For
                             // example, "1980-1-5" gives "1980-01-05". A non-numeric part throws.
@@ -1539,7 +1542,7 @@ namespace CardDav.Card
                     else if ((items2[0] == "ANNIVERSARY") || (items2[0] == "X-ANNIVERSARY"))
                     {
                         string[] aday = itemSplitted2[1].Split('-');
-                        if (aday.Length == 3)
+                        if ((aday.Length == 3) && (aday[0] != ""))
                         {
                             string adayll = string.Format("{0:D4}-{1:D2}-{2:D2}", Convert.ToInt32(aday[0]), Convert.ToInt32(aday[1]), Convert.ToInt32(aday[2]));
                             this.SetCI("Anniversary", adayll, "", hasenc);
@@ -2086,7 +2089,7 @@ namespace CardDav.Card
                         {
                             this.SetCI("RelatedName1", itemSplitted2[1], "Child", hasenc);
                         }
-                        else if ((items2[0] == "X-OFFICELOCATION") || (items2[0] == "X-KADDRESSBOOK-X-Office"))
+                        else if ((items2[0] == "X-OFFICELOCATION") || (items2[0] == "X-KADDRESSBOOK-X-OFFICE"))
                         {
                             this.SetCI("OfficeLocation", itemSplitted2[1], "", hasenc);
                         }
@@ -2295,7 +2298,10 @@ namespace CardDav.Card
                             // Parameters are stored upper-cased in attrsdict for membership
                             // checks. valuedict keeps the original-case value under an upper-cased
                             // key, and the first occurrence wins.
-                            attrsdict.Add(items2[i], "");
+                            if (!(attrsdict.ContainsKey(items2[i])))
+                            {
+                                attrsdict.Add(items2[i], "");
+                            }
                             string[] kv = items[i].Split('=');
                             if ((kv.Length == 2) && (!(valuedict.ContainsKey(kv[0].ToUpper()))))
                             {
