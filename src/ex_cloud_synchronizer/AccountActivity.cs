@@ -340,7 +340,7 @@ namespace ex_cloud_synchronizer
                     // updates that row instead of adding another.
                     if (cmd.ExecuteNonQuery() == 1)
                     {
-                        cmd.CommandText = "SELECT last_insert_rowid() FROM Accounts";
+                        cmd.CommandText = "SELECT last_insert_rowid()";
                         using (SqliteDataReader r = cmd.ExecuteReader())
                         {
                             while (r.Read())

@@ -636,6 +636,9 @@ namespace ex_cloud_synchronizer
 										if (childcursor != null && childcursor.Count > 0)
 										{
 											add_flag = false;
+										}
+										if (childcursor != null)
+										{
 											childcursor.Close();
 										}
 									}
@@ -660,6 +663,10 @@ namespace ex_cloud_synchronizer
 									}
 								}
 								while (cursor.MoveToNext());
+							}
+							if (cursor != null)
+							{
+								cursor.Close();
 							}
 						}
 					}
@@ -727,14 +734,18 @@ namespace ex_cloud_synchronizer
                                                         {
                                                             thumbcursor.MoveToFirst();
                                                             photo = GetColumnStringSafe(thumbcursor, "photo_thumb_uri");
+                                                        }
+                                                        if (thumbcursor != null)
+                                                        {
                                                             thumbcursor.Close();
                                                         }
                                                         items.Add(new SDFileItem(name, "", "", index.ToString(), 0, 0, true, 0, level, "", "", photo, title));
+														// One row a contact, however many groups it is in.
+														break;
 													}
 													
 												}
 												while (childcursor.MoveToNext());
-												childcursor.Close();
 											}
 											else if (m_group_id == -1)
 											{
@@ -749,10 +760,17 @@ namespace ex_cloud_synchronizer
                                                 {
                                                     thumbcursor.MoveToFirst();
                                                     photo = GetColumnStringSafe(thumbcursor, "photo_thumb_uri");
+                                                }
+                                                if (thumbcursor != null)
+                                                {
                                                     thumbcursor.Close();
                                                 }
                                                 items.Add(new SDFileItem(name, "", "", index.ToString(), 0, 0, true, 0, level, "", "", photo, title));
                                             }
+											if (childcursor != null)
+											{
+												childcursor.Close();
+											}
 										}
 										catch (Exception e)
 										{
@@ -765,6 +783,10 @@ namespace ex_cloud_synchronizer
 									
 								}
 								while (cursor.MoveToNext());
+							}
+							if (cursor != null)
+							{
+								cursor.Close();
 							}
 						}
 						else //server level
@@ -794,7 +816,7 @@ namespace ex_cloud_synchronizer
 							SetUiStatus("SS1");
 							response = this.client.Get("");
 							SetUiStatus("SS2");
-							if (this.context.appType == "web.de")
+							if (this.context.appType == "web.de" && response != null)
 							{
 								// For web.de, GetVCard is first called for every card with
 								// TwoStepGetMode 1, then GetVCardMulti once; the mode becomes 2
