@@ -2,6 +2,9 @@ using System;
 using System.IO;
 using System.Linq;
 using Android.App;
+using Android.Content;
+using Android.Database;
+using Android.Provider;
 using Android.Widget;
 using CardDav.Card;
 using ex_cloud_synchronizer;
@@ -160,6 +163,13 @@ namespace Tests
             Phone.Screen();
             Phone.Wait();
             Assert.True(File.Exists(Path.Combine(Main.PhotoPath, "ben-carter.vcf.png")));
+
+            // A row bound to another contact before its photo arrives keeps that contact's image.
+            string[] rows = Rows();
+            Android.Views.View row = Phone.List.Adapter.GetView(Array.IndexOf(rows, "Ben Carter"), null, Phone.List);
+            Phone.List.Adapter.GetView(Array.IndexOf(rows, "Clara Diaz"), row, Phone.List);
+            Phone.Wait();
+            Assert.Equal("head", row.FindViewById<ImageView>(Resource.Id.imageView1).Image);
         }
 
         [Fact]
@@ -234,9 +244,20 @@ namespace Tests
             Phone.Tap("b_download");
             Phone.Wait();
 
+            // Ben in a second group is still one row among all contacts.
+            ICursor benRow = Main.ContentResolver.Query(ContactsContract.Contacts.ContentUri, null, "display_name=?", new[] { "Ben Carter" }, null);
+            benRow.MoveToFirst();
+            ContentValues member = new ContentValues();
+            member.Put(ContactsContract.Data.InterfaceConsts.RawContactId, benRow.GetLong(benRow.GetColumnIndex("name_raw_contact_id")));
+            member.Put(ContactsContract.Data.InterfaceConsts.Mimetype, ContactsContract.CommonDataKinds.GroupMembership.ContentItemType);
+            member.Put("data1", Main.AC_InsertGroup(Main.ContentResolver, "Family", "").ToString());
+            Main.ContentResolver.Insert(ContactsContract.Data.ContentUri, member);
             OpenPhoneContacts();
-            Assert.Equal(new[] { "All contacts", "Friends" }, Rows());
-            Phone.Item(1);
+            Assert.Equal(new[] { "All contacts", "Family", "Friends" }, Rows());
+            Phone.Item(0);
+            Assert.Equal(new[] { "Anna Berg", "Ben Carter" }, Rows());
+            Phone.Back();
+            Phone.Item(2);
             Assert.Equal(new[] { "Anna Berg", "Ben Carter" }, Rows());
 
             Phone.LongItem(0);

@@ -27,6 +27,8 @@ namespace ex_cloud_synchronizer
         {
             context = c;
             img = i;
+            // The row's image belongs to the newest task started for it.
+            img.Tag = this;
             path = "";
         }
 
@@ -152,6 +154,11 @@ namespace ex_cloud_synchronizer
         protected override void OnPostExecute(Java.Lang.Object result)
         {
             // Executes on UI thread
+            // A row bound again since this task started keeps what it shows now.
+            if (img.Tag != this)
+            {
+                return;
+            }
             bool b = (bool)result;
             // If the activity is shutting down, a failed or late result just shows the default
             // head image.
@@ -360,6 +367,7 @@ namespace ex_cloud_synchronizer
             t1t.Text = "";
             t2t.Text = "";
             t3t.Text = "";
+            imgv.Tag = null;
 
             if (item.Level == 0 ||
                 item.Level == 1)
@@ -465,8 +473,8 @@ namespace ex_cloud_synchronizer
                     if (photoPath.StartsWith("https://") ||
                         photoPath.StartsWith("http://"))
                     {
-                        // Each bind of a remote photo starts a new ThumbGen. Scrolling can
-                        // therefore start several tasks aimed at the same recycled ImageView.
+                        // Each bind of a remote photo starts a new ThumbGen; only the newest
+                        // one aimed at a recycled ImageView sets its image.
                         new ThumbGen(context, imgv).Execute(item.ItemUrl, photoPath, context.sfl.m_account, context.sfl.m_password);
                     }
                     else

@@ -10,6 +10,10 @@ namespace Java.Lang
     {
         private readonly object value;
 
+        protected Object()
+        {
+        }
+
         private Object(object value)
         {
             this.value = value;

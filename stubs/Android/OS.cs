@@ -35,7 +35,7 @@ namespace Android.OS
     /// <summary>
     /// DoInBackground runs on a worker thread, OnPostExecute then on the UI thread.
     /// </summary>
-    public abstract class AsyncTask
+    public abstract class AsyncTask : Java.Lang.Object
     {
         protected abstract Java.Lang.Object DoInBackground(params Java.Lang.Object[] @params);
 

@@ -27,6 +27,7 @@ namespace Android.Views
         public int Id { get; set; }
         public ViewStates Visibility { get; set; }
         public bool Enabled { get; set; }
+        public Java.Lang.Object Tag { get; set; }
         public event EventHandler Click;
 
         // The name of the id in the app's Resource.Id, when the layout gave one.
