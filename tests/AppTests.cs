@@ -248,7 +248,7 @@ namespace Tests
             ICursor benRow = Main.ContentResolver.Query(ContactsContract.Contacts.ContentUri, null, "display_name=?", new[] { "Ben Carter" }, null);
             benRow.MoveToFirst();
             ContentValues member = new ContentValues();
-            member.Put(ContactsContract.Data.InterfaceConsts.RawContactId, benRow.GetLong(benRow.GetColumnIndex("name_raw_contact_id")));
+            member.Put(ContactsContract.Data.InterfaceConsts.RawContactId, benRow.GetLong(benRow.GetColumnIndex(ContactsContract.Contacts.InterfaceConsts.NameRawContactId)));
             member.Put(ContactsContract.Data.InterfaceConsts.Mimetype, ContactsContract.CommonDataKinds.GroupMembership.ContentItemType);
             member.Put("data1", Main.AC_InsertGroup(Main.ContentResolver, "Family", "").ToString());
             Main.ContentResolver.Insert(ContactsContract.Data.ContentUri, member);
