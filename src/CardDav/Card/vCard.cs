@@ -258,7 +258,7 @@ namespace CardDav.Card
         /// ';'. The last piece is added when the final character is reached. An empty input gives
         /// an empty array.
         /// </summary>
-        private string[] splitString(string stringToSplit, char splitcahr)
+        private string[] splitString(string stringToSplit, char splitchar)
         {
             char[] chis = stringToSplit.ToCharArray();
             List<string> outArr = new List<string>();
@@ -279,11 +279,11 @@ namespace CardDav.Card
                         isstr = false;
                     }
                 }
-                if (chi != splitcahr)
+                if (chi != splitchar)
                 {
                     tmps += chi.ToString();
                 }
-                else if ((chi == splitcahr) && (isstr != false))
+                else if ((chi == splitchar) && (isstr != false))
                 {
                     tmps += chi.ToString();
                 }
@@ -298,8 +298,7 @@ namespace CardDav.Card
                     tmps = "";
                 }
             }
-            string[] outs1 = outArr.ToArray();
-            return outs1;
+            return outArr.ToArray();
         }
 
         // converts a "rev" or "last-modified" date string to a DateTime so that
@@ -933,8 +932,7 @@ namespace CardDav.Card
                     }
                     else if ((nehme + 1 < input.Length) && (input[posi] == '='))
                     {
-                        string szStr = input;
-                        szStr = szStr.Substring(posi + 1, 2);
+                        string szStr = input.Substring(posi + 1, 2);
                         int intVal = Convert.ToInt32(szStr, 16);
                         byte b = Convert.ToByte(intVal);
                         bytes.Add(b);
@@ -1261,7 +1259,7 @@ namespace CardDav.Card
                     }
                     else if (items2[0] == "N")
                     {
-                        string[] name = itemSplitted2[1].ToString().Split(';');
+                        string[] name = itemSplitted2[1].Split(';');
                         // N needs at least 5 parts, in the order last, first, middle, prefix,
                         // suffix. Empty parts are skipped. Fewer than 5 parts sets nothing.
                         if (name.Length >= 5)
@@ -1295,12 +1293,12 @@ namespace CardDav.Card
                     }
                     else if (items2[0] == "ORG")
                     {
-                        string[] org = itemSplitted2[1].ToString().Split(';');
+                        string[] org = itemSplitted2[1].Split(';');
                         // When the organization contains an escaped ';', the split is on "\;"
                         // instead, so the name and department separate at the escaped mark.
                         if (itemSplitted2[1].Contains("\\;"))
                         {
-                            org = itemSplitted2[1].ToString().Split("\\;");
+                            org = itemSplitted2[1].Split("\\;");
                         }
                         if (org.Length >= 2)
                         {
@@ -1732,7 +1730,7 @@ namespace CardDav.Card
                         {
                             label = "School";
                         }
-                        string[] address = itemSplitted2[1].ToString().Split(';');
+                        string[] address = itemSplitted2[1].Split(';');
                         // ADR parts are, in order, PO box, extended (Street2), street, city,
                         // state, postal code and country. An address with 6 parts has no country.
                         // Any other count stores the raw value under CustomNAddress.
@@ -2151,27 +2149,27 @@ namespace CardDav.Card
             int alarmIndex = 0;
             int exdateIndex = 0;
             int allbeg = 0;
-            int cbusystat = 0;
-            int tbusystat = 0;
+            int versionFound = 0;
+            int strindex = 0;
             string alarmUid = "";
             string versionv = "2.0";
             string tzval = "";
 
-            Dictionary<string, string> tzvaule = new Dictionary<string, string>();
-            Dictionary<string, string> tzvaulle = new Dictionary<string, string>();
+            Dictionary<string, string> daylightNames = new Dictionary<string, string>();
+            Dictionary<string, string> standardNames = new Dictionary<string, string>();
 
             StringBuilder moreinfotext = new StringBuilder("");
-            StringBuilder enotext = new StringBuilder("");
+            StringBuilder keyItemsText = new StringBuilder("");
 
-            string fileLine = fileStrings[tbusystat];
+            string fileLine = fileStrings[strindex];
 
             // Lines before BEGIN:VCALENDAR are skipped. The reader then moves to the line after
             // it.
             while ((fileLine != null) && (fileLine.ToUpper() != "BEGIN:VCALENDAR"))
             {
-                fileLine = fileStrings[tbusystat++];
+                fileLine = fileStrings[strindex++];
             }
-            fileLine = fileStrings[tbusystat++];
+            fileLine = fileStrings[strindex++];
             // stack of the currently open calendar components
             var stackevt = new Stack<string>();
             // Read strings from vCard
@@ -2179,29 +2177,29 @@ namespace CardDav.Card
             {
                 // The version is taken from the first VERSION line only. Lines are parsed only
                 // when the version is 1.0 or 2.0, and the default is 2.0.
-                if (cbusystat == 0)
+                if (versionFound == 0)
                 {
                     if (fileLine.ToUpper() == "VERSION:1.0")
                     {
                         versionv = "1.0";
-                        cbusystat = 1;
+                        versionFound = 1;
                     }
                     if (fileLine.ToUpper() == "VERSION:2.0")
                     {
                         versionv = "2.0";
-                        cbusystat = 1;
+                        versionFound = 1;
                     }
                 }
                 StringBuilder item = new StringBuilder();
                 item.Append(fileLine);
-                fileLine = fileStrings[tbusystat++];
+                fileLine = fileStrings[strindex++];
 
                 // A line starting with a tab or a space continues the previous one. The single
                 // leading whitespace character is dropped when the pieces are joined.
                 while ((fileLine != null) && (fileLine.StartsWith("\t") || fileLine.StartsWith(" ")))
                 {
                     item.Append(fileLine.Substring(1));
-                    fileLine = fileStrings[tbusystat++];
+                    fileLine = fileStrings[strindex++];
                 }
 
                 String[] itemSplitted = item.ToString().Split(new char[] { ':' }, 2);
@@ -2351,8 +2349,8 @@ namespace CardDav.Card
                         // END pops the innermost open component whatever name the END line
                         // carries. Nesting in the source therefore has to be balanced for the
                         // stack to stay in step.
-                        string stalack = stackevt.Pop();
-                        if (stalack == "VTIMEZONE")
+                        string endedComponent = stackevt.Pop();
+                        if (endedComponent == "VTIMEZONE")
                         {
                             // Leaving a VTIMEZONE clears the current zone id, so TZNAME lines
                             // outside it are never filed under the old zone.
@@ -2378,17 +2376,17 @@ namespace CardDav.Card
                         // same VTIMEZONE.
                         if ((tzval.Length > 0) && (stackevt.Contains("DAYLIGHT")))
                         {
-                            if ((items2[0] == "TZNAME") && (!(tzvaule.ContainsKey(tzval))))
+                            if ((items2[0] == "TZNAME") && (!(daylightNames.ContainsKey(tzval))))
                             {
                                 // Substring(7) drops the "TZNAME:" prefix of the raw line. For
                                 // example, "TZNAME:CEST" gives "CEST". The cut assumes the line
                                 // carries no parameters.
-                                tzvaule.Add(tzval, item.ToString().Substring(7));
+                                daylightNames.Add(tzval, item.ToString().Substring(7));
                             }
                         }
-                        else if ((tzval.Length > 0) && (stackevt.Contains("STANDARD")) && (items2[0] == "TZNAME") && (!(tzvaulle.ContainsKey(tzval))))
+                        else if ((tzval.Length > 0) && (stackevt.Contains("STANDARD")) && (items2[0] == "TZNAME") && (!(standardNames.ContainsKey(tzval))))
                         {
-                            tzvaulle.Add(tzval, item.ToString().Substring(7));
+                            standardNames.Add(tzval, item.ToString().Substring(7));
                         }
                     }
                     else if (stackevt.Contains("VEVENT") || stackevt.Contains("VTODO"))
@@ -2463,9 +2461,6 @@ namespace CardDav.Card
                                                 bool convok = true;
                                                 int xposi = 2;
                                                 int xnumberminutesbeforestart = 0;
-                                                int xnumberDays = 0;
-                                                int xNumber = 0;
-                                                xNumber = xtrig.Length - 1;
                                                 // Skipping the "-P" prefix, and the "T" after it
                                                 // when present, leaves only the number and unit
                                                 // part. For example, "-PT15M" gives "15M", which is
@@ -2632,10 +2627,9 @@ namespace CardDav.Card
                         }
                         else if ((items2[0] == "X-MICROSOFT-CDO-BUSYSTATUS") || (items2[0] == "X-YAHOO-EVENT-STATUS"))
                         {
-                            string mytempval = itemSplitted2[1];
                             // Vendor busy-status values always replace BusyStatus, including a
                             // value taken earlier from TRANSP.
-                            this.SUPP_addto_dictionary(ref this.ContactItem, "BusyStatus", mytempval);
+                            this.SUPP_addto_dictionary(ref this.ContactItem, "BusyStatus", itemSplitted2[1]);
                         }
                         else if (items2[0] == "PERCENT-COMPLETE")
                         {
@@ -2814,28 +2808,27 @@ namespace CardDav.Card
                                 {
                                     // itemSplitted2[1] has the time/date value
                                     string tempdatestr = itemSplitted2[1].ToUpper();
-                                    string xtores = "StartInStartTimeZone";
-                                    // initialize the xtores withthe right value
+                                    string dateKey = "StartInStartTimeZone";
+                                    // initialize the dateKey with the right value
                                     if (items2[0] == "DTEND")
                                     {
-                                        xtores = "EndInEndTimeZone";
+                                        dateKey = "EndInEndTimeZone";
                                     }
                                     else if (items2[0] == "DTSTART")
                                     {
-                                        xtores = "StartInStartTimeZone";
+                                        dateKey = "StartInStartTimeZone";
                                     }
                                     else if (items2[0] == "DUE")
                                     {
-                                        xtores = "DueDate";
+                                        dateKey = "DueDate";
                                     }
                                     // this piece checks if the time is there and if not add 00:00:00
                                     if ((valuedict.ContainsKey("VALUE")) && (valuedict["VALUE"].ToUpper() == "DATE"))
                                     {
-                                        string xtoree;
-                                        xtoree = xtores + ".AllDay";
-                                        if (!(this.ContactItem.ContainsKey(xtoree)))
+                                        string allDayKey = dateKey + ".AllDay";
+                                        if (!(this.ContactItem.ContainsKey(allDayKey)))
                                         {
-                                            this.ContactItem[xtoree] = "TRUE";
+                                            this.ContactItem[allDayKey] = "TRUE";
                                         }
                                         if (tempdatestr.Length == 8)
                                         {
@@ -2846,7 +2839,7 @@ namespace CardDav.Card
                                     // DueDate.GTASK is set once, from the first DUE. For example,
                                     // "20240102T000000" gives "2024-01-02T00:00:00Z". Other
                                     // lengths are copied as they are.
-                                    if ((xtores == "DueDate") && (!(this.ContactItem.ContainsKey("DueDate.GTASK"))))
+                                    if ((dateKey == "DueDate") && (!(this.ContactItem.ContainsKey("DueDate.GTASK"))))
                                     {
                                         if ((tempdatestr.Length == 15) && (tempdatestr.Substring(8, 1) == "T"))
                                         {
@@ -2875,7 +2868,7 @@ namespace CardDav.Card
                                         {
                                             // A date with a TZID but a trailing Z is still stored
                                             // as UTC with "+00:00".
-                                            this.ContactItem[xtores] = tempdatestr.Substring(0, 4) + "-" +
+                                            this.ContactItem[dateKey] = tempdatestr.Substring(0, 4) + "-" +
                                                                         tempdatestr.Substring(4, 2) + "-" +
                                                                         tempdatestr.Substring(6, 2) + " " +
                                                                         tempdatestr.Substring(9, 2) + ":" +
@@ -2886,7 +2879,7 @@ namespace CardDav.Card
                                         {
                                             // A local time is stored without an offset. Its zone
                                             // is in EVENT.TZID.
-                                            this.ContactItem[xtores] = tempdatestr.Substring(0, 4) + "-" +
+                                            this.ContactItem[dateKey] = tempdatestr.Substring(0, 4) + "-" +
                                                                         tempdatestr.Substring(4, 2) + "-" +
                                                                         tempdatestr.Substring(6, 2) + " " +
                                                                         tempdatestr.Substring(9, 2) + ":" +
@@ -2897,7 +2890,7 @@ namespace CardDav.Card
                                             // explicit +00:00 copy added under the .O365 key.
                                             if (this.ContactItem["EVENT.TZID"] == "UTC")
                                             {
-                                                this.ContactItem[xtores + ".O365"] = tempdatestr.Substring(0, 4) + "-" +
+                                                this.ContactItem[dateKey + ".O365"] = tempdatestr.Substring(0, 4) + "-" +
                                                                             tempdatestr.Substring(4, 2) + "-" +
                                                                             tempdatestr.Substring(6, 2) + " " +
                                                                             tempdatestr.Substring(9, 2) + ":" +
@@ -2956,13 +2949,13 @@ namespace CardDav.Card
                                         {
                                             if (items2[0] == "DTSTART")
                                             {
-                                                xtores = "StartUTC";
+                                                dateKey = "StartUTC";
                                             }
                                             else if (items2[0] == "DTEND")
                                             {
-                                                xtores = "EndUTC";
+                                                dateKey = "EndUTC";
                                             }
-                                            this.ContactItem[xtores] = tempdatestr.Substring(0, 4) + "-" +
+                                            this.ContactItem[dateKey] = tempdatestr.Substring(0, 4) + "-" +
                                                                                       tempdatestr.Substring(4, 2) + "-" +
                                                                                       tempdatestr.Substring(6, 2) + " " +
                                                                                       tempdatestr.Substring(9, 2) + ":" +
@@ -2973,7 +2966,7 @@ namespace CardDav.Card
                                         {
                                             // A floating time with no TZID and no Z keeps the key
                                             // for its kind, with no offset.
-                                            this.ContactItem[xtores] = tempdatestr.Substring(0, 4) + "-" +
+                                            this.ContactItem[dateKey] = tempdatestr.Substring(0, 4) + "-" +
                                                                                                         tempdatestr.Substring(4, 2) + "-" +
                                                                                                         tempdatestr.Substring(6, 2) + " " +
                                                                                                         tempdatestr.Substring(9, 2) + ":" +
@@ -3030,7 +3023,7 @@ namespace CardDav.Card
                                 }
                                 // Key timestamp and sequence lines are also collected verbatim for
                                 // X-KEY-ITEMS.
-                                enotext.AppendFormat("{0}:{1}\r\n", items2[0], itemSplitted2[1]);
+                                keyItemsText.AppendFormat("{0}:{1}\r\n", items2[0], itemSplitted2[1]);
                             }
                             else if (items2[0] == "X-TOODLEDOAPIV3-DUE")
                             {
@@ -3090,9 +3083,9 @@ namespace CardDav.Card
             {
                 this.ContactItem["X-REMAIN-ITEMS"] = moreinfotext.ToString().TrimEnd();
             }
-            if (enotext.Length > 17)
+            if (keyItemsText.Length > 17)
             {
-                this.ContactItem["X-KEY-ITEMS"] = enotext.ToString().TrimEnd();
+                this.ContactItem["X-KEY-ITEMS"] = keyItemsText.ToString().TrimEnd();
             }
         }
         #endregion
@@ -3155,17 +3148,17 @@ namespace CardDav.Card
             set { this.m_pItems.SetDecodedValue("FN", value); }
         }
 
-        public string SUPP_clean_label(string etag0)
+        public string SUPP_clean_label(string label)
         {
             // Removes the "_$!<" and ">!$_" markers around standard labels. For example,
             // "_$!<Home>!$_" gives "Home".
-            if (etag0 != "")
+            if (label != "")
             {
-                etag0 = etag0.Replace("_$!<", "");
-                etag0 = etag0.Replace(">!$_", "");
-                etag0 = etag0.Trim();
+                label = label.Replace("_$!<", "");
+                label = label.Replace(">!$_", "");
+                label = label.Trim();
             }
-            return etag0;
+            return label;
         }
 
         public string NickName
