@@ -177,8 +177,7 @@ namespace ex_cloud_synchronizer
                     accessToken = Intent.GetStringExtra("AT");
                     refreshToken = Intent.GetStringExtra("RT");
                     client.InitSettings("", accessToken, "", "", "");
-                    bool a = false;
-                    a = client.AutoDiscoveryGMail(mAcct.Text);
+                    bool a = client.AutoDiscoveryGMail(mAcct.Text);
                     if (a)
                     {
                         PushLog(Resources.GetString(Resource.String.test_done), false);

@@ -346,7 +346,6 @@ namespace ex_cloud_synchronizer
                     headersSplit[i] = headerParams[i].ToUpper();
                     if (i > 0)
                     {
-                        var valueStart = headersSplit[i].Split('=');
                         if (!prop.ContainsKey(headersSplit[i]))
                         {
                             prop.Add(headersSplit[i], "");
@@ -357,7 +356,7 @@ namespace ex_cloud_synchronizer
                 {
 					try
 					{
-						byte[] filedata = System.Convert.FromBase64String(photoData.ToString());
+						byte[] filedata = System.Convert.FromBase64String(photoData);
                         //Android stores a photo per contact
                         retpath = System.IO.Path.Combine(context.PhotoPath, davname);
 						// JPEG and any unlisted type get .jpg, PNG gets .png.
@@ -515,7 +514,7 @@ namespace ex_cloud_synchronizer
 					try
 					{
 						ResetLevel(level);
-						string _tmp = "";
+						string _url = "";
 						this.client = new DAV();
 						if (this.m_selected_webdav == "carddav")
 						{
@@ -559,15 +558,13 @@ namespace ex_cloud_synchronizer
 									string host = uri.Scheme + "://" + uri.Host + ":" + uri.Port.ToString();
 									if (item.Value.StartsWith("http"))
 									{
-										_tmp = item.Value;
+										_url = item.Value;
 									}
 									else
 									{
-										_tmp = host + item.Value;
+										_url = host + item.Value;
 									}
-									string card_home = "";
-									string cal_home = "";
-									items.Add(new SDFileItem(item.Key, "", _tmp, card_home, 0, 0, true, 0, level, "", "", "", _tmp));
+									items.Add(new SDFileItem(item.Key, "", _url, "", 0, 0, true, 0, level, "", "", "", _url));
 								}
 							}
 						}
@@ -590,13 +587,13 @@ namespace ex_cloud_synchronizer
 								string host = uri.Scheme + "://" + uri.Host + ":" + uri.Port.ToString();
 								if (item.Value.StartsWith("http"))
 								{
-									_tmp = item.Value;
+									_url = item.Value;
 								}
 								else
 								{
-									_tmp = host + item.Value;
+									_url = host + item.Value;
 								}
-								items.Add(new SDFileItem(item.Key, "", _tmp, "", 0, 0, true, 0, level, "", "", "", _tmp));
+								items.Add(new SDFileItem(item.Key, "", _url, "", 0, 0, true, 0, level, "", "", "", _url));
 							}
 
                         }
@@ -607,8 +604,8 @@ namespace ex_cloud_synchronizer
 							// and its account_name as description.
 							long group_id = -1;
 							string _name = context.MyGetString(Resource.String.sync_selected_root);
-							string _email = context.MyGetString(Resource.String.sync_selected_desc);
-							items.Add(new SDFileItem(_name, "", "", "-1", 0, 0, true, 0, level, "", "", "", _email));
+							string _desc = context.MyGetString(Resource.String.sync_selected_desc);
+							items.Add(new SDFileItem(_name, "", "", "-1", 0, 0, true, 0, level, "", "", "", _desc));
 							System.Text.StringBuilder sb = new System.Text.StringBuilder();
 							ICursor cursor = context.ContentResolver.Query(Android.Provider.ContactsContract.Groups.ContentUri, null, null, null, "title ASC");
 							if (cursor != null && cursor.Count > 0)
@@ -682,10 +679,10 @@ namespace ex_cloud_synchronizer
 						ResetLevel(level);
 						if (this.m_selected_webdav == "contact")
 						{
-							// Walks all contacts sorted by display name. group_id here reads the
-							// contact's own Id column and only checks that the column exists;
-							// contact_rc_id is the raw contact used to look up its Data rows.
-							long group_id = -1;
+							// Walks all contacts sorted by display name. contact_id only checks
+							// that the contact's Id column exists; contact_rc_id is the raw
+							// contact used to look up its Data rows.
+							long contact_id = -1;
 							long child_group_id = -1;
 							long contact_rc_id = -1;
 							System.Text.StringBuilder sb = new System.Text.StringBuilder();
@@ -702,9 +699,9 @@ namespace ex_cloud_synchronizer
 									index = GetColumnStringSafe(cursor, Android.Provider.ContactsContract.Contacts.InterfaceConsts.Id);
 									name = GetColumnStringSafe(cursor, Android.Provider.ContactsContract.Contacts.InterfaceConsts.DisplayName);
 									title = GetColumnStringSafe(cursor, "title");
-									group_id = GetColumnLongSafe(cursor, Android.Provider.ContactsContract.Contacts.InterfaceConsts.Id);
+									contact_id = GetColumnLongSafe(cursor, Android.Provider.ContactsContract.Contacts.InterfaceConsts.Id);
 									contact_rc_id = GetColumnLongSafe(cursor, Android.Provider.ContactsContract.Contacts.InterfaceConsts.NameRawContactId);
-									if (group_id != -1)
+									if (contact_id != -1)
 									{
 										try
 										{
@@ -739,7 +736,7 @@ namespace ex_cloud_synchronizer
                                                         {
                                                             thumbcursor.Close();
                                                         }
-                                                        items.Add(new SDFileItem(name, "", "", index.ToString(), 0, 0, true, 0, level, "", "", photo, title));
+                                                        items.Add(new SDFileItem(name, "", "", index, 0, 0, true, 0, level, "", "", photo, title));
 														// One row a contact, however many groups it is in.
 														break;
 													}
@@ -765,7 +762,7 @@ namespace ex_cloud_synchronizer
                                                 {
                                                     thumbcursor.Close();
                                                 }
-                                                items.Add(new SDFileItem(name, "", "", index.ToString(), 0, 0, true, 0, level, "", "", photo, title));
+                                                items.Add(new SDFileItem(name, "", "", index, 0, 0, true, 0, level, "", "", photo, title));
                                             }
 											if (childcursor != null)
 											{

@@ -57,7 +57,7 @@ namespace ex_cloud_synchronizer
             var urlid = (string)@params[0];
             var urlvalue = (string)@params[1];
             var acct = (string)@params[2];
-            var pasd = (string)@params[3];
+            var password = (string)@params[3];
             string url = "";
             string realFname = "";
 
@@ -91,7 +91,7 @@ namespace ex_cloud_synchronizer
                 {
                     // add credentials for photos access on iCloud
                     req.PreAuthenticate = true;
-                    req.Credentials = new NetworkCredential(acct, pasd);
+                    req.Credentials = new NetworkCredential(acct, password);
                 }
                 var res = req.GetResponse();
                 var stream = res.GetResponseStream();
@@ -199,7 +199,7 @@ namespace ex_cloud_synchronizer
             this.items = items;
         }
 
-        public string CensorString(string s, int words)
+        public string CensorString(string s, int visible)
         {
             if (!censorship)
             {
@@ -209,7 +209,7 @@ namespace ex_cloud_synchronizer
             int asterix = 0;
             for (int i = 0; i < s.Length; i++)
             {
-                if (i >= words && i < (s.Length - words))
+                if (i >= visible && i < (s.Length - visible))
                 {
                     if (asterix < 10)
                     {
@@ -281,7 +281,7 @@ namespace ex_cloud_synchronizer
         /// returns "" when the name would leave PhotoPath or the type is unknown. Network and file
         /// errors are not caught here.
         /// </summary>
-        public string GrabUrl(string davname, string urivalue, string acct, string pasd)
+        public string GrabUrl(string davname, string urivalue, string acct, string password)
         {
             byte[] bytes;
             string url = "";
@@ -306,7 +306,7 @@ namespace ex_cloud_synchronizer
             {
                 // add credentials for photos access on iCloud
                 req.PreAuthenticate = true;
-                req.Credentials = new NetworkCredential(acct, pasd);
+                req.Credentials = new NetworkCredential(acct, password);
             }
             var res = req.GetResponse();
             var stream = res.GetResponseStream();
